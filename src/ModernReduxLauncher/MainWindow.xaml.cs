@@ -11,7 +11,7 @@ namespace ModernReduxLauncher
     public partial class MainWindow : Window
     {
         private const string GameID = "939510";
-        private const string ServerURL = "http://203.0.113.10/";
+        private static readonly string ServerURL = Environment.GetEnvironmentVariable("REDUX_SERVER_URL") ?? "http://203.0.113.10/";
         private string _gamePath = string.Empty;
         private string _currentVersion = string.Empty;
         private System.Net.Http.HttpClient _client;

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ModernReduxLauncher
+{
+    public partial class App : Application
+    {
+    }
+}
