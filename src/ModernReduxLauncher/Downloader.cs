@@ -45,7 +45,8 @@ namespace ModernReduxLauncher
         {
             try
             {
-                await window.CreateHashFile();
+                if (!await window.CreateHashFile())
+                    return false;
                 var local = File.ReadAllLines(Path.Combine(gamePath, "hash.redux")).ToHashSet();
                 var remote = (await window.Client.GetStringAsync($"{serverURL}{downloadPath}/hash.redux"))
                     .Split(['\n', '\r'], StringSplitOptions.RemoveEmptyEntries);

@@ -112,11 +112,12 @@ namespace ModernReduxLauncher
         private async void VerifyButton_Click(object sender, RoutedEventArgs e)
         {
             ToggleLeftSideControls(false);
-            await CreateHashFile();
-            SetStatusText("Hash file created.");
+            var created = await CreateHashFile();
+            if (created)
+                SetStatusText("Hash file created.");
             SetProgressBarVisibility(Visibility.Hidden);
 
-            if (!_versionList.TryGetValue(_currentVersion, out var downloadPath))
+            if (!created || !_versionList.TryGetValue(_currentVersion, out var downloadPath))
             {
                 ToggleLeftSideControls(true);
                 return;
@@ -342,18 +343,20 @@ namespace ModernReduxLauncher
             File.WriteAllText(Path.Combine(_gamePath, "version.redux"), versionNum);
         }
 
-        public async Task CreateHashFile()
+        public async Task<bool> CreateHashFile()
         {
             SetStatusText($"Creating hash file");
-            var verified = await Task.Run(VerifyFiles);
 
             try
             {
+                var verified = await Task.Run(VerifyFiles);
                 File.WriteAllText(Path.Combine(_gamePath, "hash.redux"), verified);
+                return true;
             }
             catch (Exception ex)
             {
                 SetStatusText(ex.Message);
+                return false;
             }
         }
 
@@ -386,33 +389,39 @@ namespace ModernReduxLauncher
                     }
                 }
             }, cancelSource.Token);
-            for (processed = 0; processed < files.Count; processed++)
+            try
             {
-                string file = files[processed];
-                using var md5 = MD5.Create();
-
-                string filePath = file[(_gamePath.Length + 1)..];
-                var data = Encoding.UTF8.GetBytes
-                    (filePath.ToLower());
-                md5.TransformBlock(data, 0, data.Length, data, 0);
-
-                var buffer = new byte[8 * 4096 * 1024];
-                using var stream = File.OpenRead(file);
-                var readLength = stream.Read(buffer);
-                while (readLength > 0)
+                for (processed = 0; processed < files.Count; processed++)
                 {
-                    md5.TransformBlock(buffer, 0, readLength, null, 0);
-                    readLength = stream.Read(buffer);
+                    string file = files[processed];
+                    using var md5 = MD5.Create();
+
+                    string filePath = file[(_gamePath.Length + 1)..];
+                    var data = Encoding.UTF8.GetBytes
+                        (filePath.ToLower());
+                    md5.TransformBlock(data, 0, data.Length, data, 0);
+
+                    var buffer = new byte[8 * 4096 * 1024];
+                    using var stream = File.OpenRead(file);
+                    var readLength = stream.Read(buffer);
+                    while (readLength > 0)
+                    {
+                        md5.TransformBlock(buffer, 0, readLength, null, 0);
+                        readLength = stream.Read(buffer);
+                    }
+
+                    md5.TransformFinalBlock(buffer, 0, 0);
+                    if (md5.Hash != null)
+                        verified.Add($"{filePath}|{Convert.ToHexStringLower(md5.Hash)}");
+
+                    ProgressValue = (((float)(processed) / (float)(files.Count)) * 100);
                 }
-
-                md5.TransformFinalBlock(buffer, 0, 0);
-                if (md5.Hash != null)
-                    verified.Add($"{filePath}|{Convert.ToHexStringLower(md5.Hash)}");
-
-                ProgressValue = (((float)(processed) / (float)(files.Count)) * 100);
+            }
+            finally
+            {
+                cancelSource.Cancel();
             }
             var result = string.Join("\n", verified);
-            cancelSource.Cancel();
 
             return Task.FromResult(result);
         }
