@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -70,8 +69,7 @@ namespace ModernReduxLauncher
 
             foreach (var (path, version) in versions)
             {
-                var prog = new PreviousInstallationBox(path, version);
-                PlayableVersionsList.Items.Add(prog);
+                PlayableVersionsList.Items.Add(new PreviousInstallationBox(path, version));
             }
         }
 
@@ -234,9 +232,9 @@ namespace ModernReduxLauncher
             {
                 versionNumber = CleanVersionName((string)VersionListBox.SelectedItem);
                 versionPath = _versionList[versionNumber];
-                downloadPath = $"Deploy/" + versionPath;
-                StatusLabel.Text = $"Downloading files" + downloadPath;
-                InstallButton.Content = $"Downloading";
+                downloadPath = "Deploy/" + versionPath;
+                StatusLabel.Text = "Downloading files" + downloadPath;
+                InstallButton.Content = "Downloading";
                 DownloadProgress.Visibility = Visibility.Visible;
                 ProgressIcon.Visibility = Visibility.Visible;
                 ToggleLeftSideControls(false);
@@ -345,7 +343,7 @@ namespace ModernReduxLauncher
 
         public async Task<bool> CreateHashFile()
         {
-            SetStatusText($"Creating hash file");
+            SetStatusText("Creating hash file");
 
             try
             {
@@ -397,8 +395,7 @@ namespace ModernReduxLauncher
                     using var md5 = MD5.Create();
 
                     string filePath = file[(_gamePath.Length + 1)..];
-                    var data = Encoding.UTF8.GetBytes
-                        (filePath.ToLower());
+                    var data = Encoding.UTF8.GetBytes(filePath.ToLower());
                     md5.TransformBlock(data, 0, data.Length, data, 0);
 
                     var buffer = new byte[8 * 4096 * 1024];
@@ -414,16 +411,14 @@ namespace ModernReduxLauncher
                     if (md5.Hash != null)
                         verified.Add($"{filePath}|{Convert.ToHexStringLower(md5.Hash)}");
 
-                    ProgressValue = (((float)(processed) / (float)(files.Count)) * 100);
+                    ProgressValue = (float)processed / files.Count * 100;
                 }
             }
             finally
             {
                 cancelSource.Cancel();
             }
-            var result = string.Join("\n", verified);
-
-            return Task.FromResult(result);
+            return Task.FromResult(string.Join("\n", verified));
         }
 
         private void ComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -31,9 +31,7 @@ namespace ModernReduxLauncher
 
         private void OpenFolder_Click(object sender, RoutedEventArgs e)
         {
-            var mainWindow = MainWindow.Current;
-            if(mainWindow != null)
-                mainWindow.SetAsFolder(_gamePath);
+            MainWindow.Current?.SetAsFolder(_gamePath);
         }
     }
 }
